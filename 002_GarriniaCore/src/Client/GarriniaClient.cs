@@ -33,3 +33,27 @@ public sealed class GarriniaRequestException(int statusCode, string errorCode)
 
 /// <summary>The presented certificate's identity did not match the pin.</summary>
 public sealed class PinMismatchException(Exception inner) : Exception("The device's identity did not match. Nothing was sent.", inner);
+
+/// <summary>How a pairing attempt started here ended.</summary>
+public enum PairOutcome { Paired, Refused, Busy, Timeout, Cancelled, Failed }
+
+/// <summary>The send was refused on this side before anything was sent; the message says why.</summary>
+public sealed class SendRefusedException(string message) : Exception(message);
+
+/// <summary>
+/// Talks to other nodes over HTTPS: sends, pairs and unpairs. Each call pins the server's
+/// certificate to the device id it dialled.
+/// </summary>
+public sealed class GarriniaClient(Garrinia.Core.Identity.DeviceIdentity identity, Func<string> name)
+{
+    public Task<string> SendAsync(PeerEndpoint endpoint, string deviceId, string? peerToken,
+        IReadOnlyList<OutgoingItem> items, IProgress<SendProgress>? progress, CancellationToken ct)
+        => throw new NotImplementedException();
+
+    public Task<PairOutcome> PairWithConfirmationAsync(PeerEndpoint endpoint, string deviceId, Task<Garrinia.Core.Server.PairDecision> localDecision,
+        Garrinia.Core.Storage.KnownDevicesStore known, Garrinia.Core.Storage.KnownPolicy policy, CancellationToken ct, Action<string>? onCode)
+        => throw new NotImplementedException();
+
+    public Task UnpairAsync(PeerEndpoint endpoint, Garrinia.Core.Storage.KnownDevice known, CancellationToken ct)
+        => throw new NotImplementedException();
+}

@@ -122,6 +122,10 @@ public sealed partial class MdnsDiscovery : IDiscovery, IDisposable
         catch (Exception ex) when (ex is SocketException or InvalidOperationException) { }
     }
 
+    private void AdvertiseLocked(string name, int port) => throw new NotImplementedException();
+
+    private void OnAnswer(object? sender, MessageEventArgs e) => throw new NotImplementedException();
+
     private void Tick()
     {
         Refresh();

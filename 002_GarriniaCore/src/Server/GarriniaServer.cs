@@ -268,6 +268,8 @@ public sealed partial class GarriniaServer : IAsyncDisposable
         });
     }
 
+    private Task HandlePairConfirm(HttpContext ctx) => throw new NotImplementedException();
+
     private async Task HandleUnpair(HttpContext ctx)
     {
         // Only a paired device presenting its issued token can unpair itself.
