@@ -268,7 +268,67 @@ public sealed partial class GarriniaServer : IAsyncDisposable
         });
     }
 
-    private Task HandlePairConfirm(HttpContext ctx) => throw new NotImplementedException();
+    private async Task HandlePairConfirm(HttpContext ctx)
+    {
+        if (await ReadPairJson<PairConfirmRequest>(ctx) is not { } req) return;
+        // A session is used once: taking it out of the list makes this handler own its
+        // certificate, disposed on every way out.
+        PairSession? session;
+        lock (_pairSessions)
+        {
+            PrunePairSessionsLocked();
+            var i = _pairSessions.FindIndex(e => e.Token == req.Session);
+            session = i < 0 ? null : _pairSessions[i].Session;
+            if (i >= 0) _pairSessions.RemoveAt(i);
+        }
+        if (session is null) { await WriteError(ctx, StatusCodes.Status404NotFound, "not_found"); return; }
+        using var cert = session.Cert;
+        // The reveal must open the commit from pair/start, signed by the key behind the sender's id.
+        var nonce = req.Nonce ?? "";
+        if (string.IsNullOrEmpty(req.Token) || !PairingProof.MatchesCommit(nonce, session.Commit)
+            || !PairingProof.Verify(cert, PairingProof.Transcript(session.Id, _identity.DeviceId, nonce, session.ReceiverNonce), req.Proof))
+        {
+            await WriteError(ctx, StatusCodes.Status400BadRequest, "bad_request");
+            return;
+        }
+
+        var sender = new PeerInfo(session.Id, session.Name, session.Platform);
+        var code = PairingProof.Code(session.Id, _identity.DeviceId, nonce, session.ReceiverNonce);
+        PairDecision decision;
+        // Like a transfer prompt, the question ends at the decision timeout or when the sender
+        // hangs up.
+        using (var cts = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted))
+        {
+            cts.CancelAfter(_options.DecisionTimeout);
+            try
+            {
+                decision = await _prompt.ConfirmPairingAsync(new PairPromptRequest(sender, code, _known.Get(session.Id) is not null), cts.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                if (!ctx.RequestAborted.IsCancellationRequested)
+                    await WriteError(ctx, StatusCodes.Status408RequestTimeout, "timeout");
+                return;
+            }
+        }
+        if (ctx.RequestAborted.IsCancellationRequested) return;
+        if (!decision.Accepted) { await WriteError(ctx, StatusCodes.Status403Forbidden, "declined"); return; }
+
+        // The per-device policy is stored only where the answer differs from the global one.
+        var policy = decision.ReceiveWithoutAsking ? KnownPolicy.Auto : KnownPolicy.Ask;
+        var device = new KnownDevice
+        {
+            Id = session.Id, Name = session.Name, Platform = session.Platform,
+            Policy = policy == _settings.Current.KnownPolicy ? null : policy,
+            IssuedToken = Tokens.NewToken(), PeerToken = req.Token
+        };
+        _known.Upsert(device);
+        _sink.DevicePaired(device);
+        await WriteJson(ctx, StatusCodes.Status200OK, new PairConfirmResponse
+        {
+            Token = device.IssuedToken, Name = _settings.Current.Name, Platform = "windows"
+        });
+    }
 
     private async Task HandleUnpair(HttpContext ctx)
     {
