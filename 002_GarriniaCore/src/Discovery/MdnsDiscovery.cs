@@ -122,9 +122,64 @@ public sealed partial class MdnsDiscovery : IDiscovery, IDisposable
         catch (Exception ex) when (ex is SocketException or InvalidOperationException) { }
     }
 
-    private void AdvertiseLocked(string name, int port) => throw new NotImplementedException();
+    private void AdvertiseLocked(string name, int port)
+    {
+        // A profile's records cannot be edited in place (Unadvertise sets their TTLs to 0), so a
+        // change of name or port replaces it; the goodbyes tell the others to drop the old one.
+        if (_profile is not null)
+        {
+            try { _sd!.Unadvertise(_profile); }
+            catch (Exception ex) when (ex is SocketException or InvalidOperationException or ArgumentException) { }
+        }
+        // One label (the string constructor would split at dots), so a dotted name stays one instance.
+        _profile = new ServiceProfile(new DomainName([InstanceLabel(name)]), ServiceName, (ushort)port);
+        // Makaretu's own TXTRecord refuses non-ASCII when written; the name may have any characters.
+        var txt = _profile.Resources.OfType<TXTRecord>().First();
+        _profile.Resources[_profile.Resources.IndexOf(txt)] = new Utf8TxtRecord { Name = txt.Name, TTL = txt.TTL, Strings = txt.Strings };
+        _profile.AddProperty("v", "2");
+        _profile.AddProperty("id", _ownId);
+        _profile.AddProperty("n", name);
+        _profile.AddProperty("p", "windows");
+        _sd!.Advertise(_profile);
+        _sd.Announce(_profile);
+    }
 
-    private void OnAnswer(object? sender, MessageEventArgs e) => throw new NotImplementedException();
+    private void OnAnswer(object? sender, MessageEventArgs e)
+    {
+        var now = DateTime.UtcNow;
+        var from = e.RemoteEndPoint.Address;
+        lock (_gate)
+        {
+            // Address records go last: they are kept only for hosts that a Garrinia SRV named,
+            // whichever order the responder put them in.
+            foreach (var rr in e.Message.Answers.Concat(e.Message.AdditionalRecords).OrderBy(r => r is AddressRecord))
+            {
+                var goodbye = rr.TTL == TimeSpan.Zero;
+                if (rr is AddressRecord a)
+                {
+                    if (_hosts.TryGetValue(Key(a.Name), out var h)) h.Set(a.Address, goodbye, from);
+                    continue;
+                }
+                var name = rr is PTRRecord ptr ? ptr.DomainName : rr.Name;
+                if (rr is not (PTRRecord or SRVRecord or TXTRecord) || !IsGarriniaInstance(name)) continue;
+                if (goodbye) { _instances.Remove(Key(name)); continue; }
+
+                var inst = GetOrAdd(name, now);
+                inst.LastSeen = now;
+                if (rr is SRVRecord srv)
+                {
+                    inst.Host = Key(srv.Target);
+                    inst.Port = srv.Port;
+                    // The answer came from this host, so its source address is one the host is
+                    // reachable on (and carries the scope a link-local AAAA lacks).
+                    Host(inst.Host).AddObserved(from);
+                }
+                else if (rr is TXTRecord txt) inst.Txt = ParseTxt(txt.Strings);
+            }
+        }
+        // Rebuild takes the lock itself and raises DevicesChanged after releasing it.
+        Rebuild();
+    }
 
     private void Tick()
     {

@@ -35,7 +35,6 @@ public sealed partial class GarriniaServer : IAsyncDisposable
         if (offer is null || !IsValidOffer(offer)) { await WriteError(ctx, 400, "bad_request"); return; }
 
         var settings = _settings.Current;
-        if (!settings.Receiving) { await WriteError(ctx, 403, "not_receiving"); return; }
         var dirs = offer.Dirs ?? [];
 
         // Headers are unauthenticated claims. They are only used for the block check and as a
@@ -43,6 +42,8 @@ public sealed partial class GarriniaServer : IAsyncDisposable
         var claimed = ClaimedSender(ctx);
         var known = _known.Get(claimed.Id);
         if (known?.Blocked == true) { await WriteError(ctx, 403, "declined"); return; }
+        // Checked after the block, as pairing does, so a blocked device gets "declined" either way.
+        if (!settings.Receiving) { await WriteError(ctx, 403, "not_receiving"); return; }
 
         // When the bearer token matches, the stored name and platform replace the claimed ones.
         // Only a known device skips the prompt, and only when its policy says so.
@@ -50,9 +51,6 @@ public sealed partial class GarriniaServer : IAsyncDisposable
         var sender = known2 is not null
             ? (claimed with { Name = known2.DisplayName, Platform = known2.Platform })
             : claimed;
-
-        // Refused before anyone is asked: accepting would only fail later.
-        if (!HasRoomFor(offer.Items!)) { await WriteError(ctx, 507, "no_space"); return; }
 
         bool ask;
         if (known2 is not null)
@@ -64,6 +62,10 @@ public sealed partial class GarriniaServer : IAsyncDisposable
         }
         else
             ask = true;
+
+        // Refused before anyone is asked: accepting would only fail later. A sender the policy
+        // declines is told "declined", not how full the disk is.
+        if (!HasRoomFor(offer.Items!)) { await WriteError(ctx, 507, "no_space"); return; }
 
         var decision = TransferDecision.Accept;
         if (ask)
