@@ -22,7 +22,7 @@ public partial class App : Application
 {
     private static App? _instance;
 
-    public static App Current => _instance ?? throw new InvalidOperationException("App not started.");
+    public static new App Current => _instance ?? throw new InvalidOperationException("App not started.");
 
     public LaunchRequest Launch { get; }
     public DispatcherQueue UI { get; private set; } = null!;
@@ -100,13 +100,13 @@ public partial class App : Application
         {
             // If listening fails (for example the port is taken), the node is started again
             // send-only so sending still works.
-            await Node.StartAsync(listen: true);
+            await Node.StartAsync(serve: true);
         }
         catch (Exception e)
         {
             Log(e);
             Notes.ShowInfo("Garrinia can't receive right now", "Another app may be blocking the network. You can still send.");
-            await Node.StartAsync(listen: false);
+            await Node.StartAsync(serve: false);
         }
 
         RefreshDevices();
@@ -120,7 +120,7 @@ public partial class App : Application
 
         // Run off the UI thread so shortcut file I/O does not delay startup.
         if (Node.Settings.Current.SendToShortcut)
-            Task.Run(() => SendToShortcut.Set(true));
+            _ = Task.Run(() => SendToShortcut.Set(true));
 
         if (Launch.NotificationArguments is { } notification)
             HandleNotification(notification);
@@ -270,7 +270,7 @@ public partial class App : Application
             // A missing "req" becomes an empty id; the coordinator decides what an unknown id
             // does.
             case "accept": Receiver.ResolveTransfer(req ?? "", TransferDecision.Accept); break;
-            case "acceptadd": Receiver.ResolveTransfer(req ?? "", TransferDecision.AcceptAndRemember); break;
+            case "acceptadd": Receiver.ResolveTransfer(req ?? "", TransferDecision.AcceptAndAddDevice); break;
             case "decline": Receiver.ResolveTransfer(req ?? "", TransferDecision.Decline); break;
             case "pairyes": Receiver.ResolvePair(req ?? "", true); break;
             case "pairno": Receiver.ResolvePair(req ?? "", false); break;
@@ -294,7 +294,7 @@ public partial class App : Application
             DefaultName = Environment.MachineName
         });
 
-        await Node.StartAsync(listen: false);
+        await Node.StartAsync(serve: false);
         Sender = new SendCoordinator(Node, null);
 
         List<OutgoingItem> items;
@@ -329,7 +329,7 @@ public partial class App : Application
         window.Present();
     }
 
-    public async void Exit()
+    public new async void Exit()
     {
         // Exit can be reached from the tray menu and the send window; the flag makes repeated
         // calls no-ops.

@@ -36,6 +36,11 @@ public static class Program
     {
         ComWrappersSupport.InitializeComWrappers();
 
+        // A toast clicked while Garrinia isn't running starts it through the manifest's COM server;
+        // the click reaches GetActivatedEventArgs only once this process has registered for toasts.
+        if (Environment.CommandLine.Contains("----AppNotificationActivated:", StringComparison.Ordinal))
+            new Services.Notifications().Register();
+
         var activation = AppInstance.GetCurrent().GetActivatedEventArgs();
         var launch = LaunchRequest.From(activation, args);
 

@@ -16,7 +16,7 @@ public sealed class AppState
 
     /// Keeps the device grid aligned with what discovery currently sees, updating it
     /// in place so the collection never reads as empty while a fresh list is applied.
-    public void SyncDevices(IReadOnlyList<Core.PeerView> peers) => DeviceSync.Sync(Devices, peers);
+    public void SyncDevices(IReadOnlyList<Core.Client.PeerView> peers) => DeviceSync.Sync(Devices, peers);
 
     public void AddRecent(RecentItem item)
     {

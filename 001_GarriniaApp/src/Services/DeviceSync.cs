@@ -4,7 +4,7 @@
  */
 using System.Collections.ObjectModel;
 using Garrinia.App.ViewModels;
-using Garrinia.Core;
+using Garrinia.Core.Client;
 
 namespace Garrinia.App.Services;
 

@@ -111,8 +111,10 @@ public sealed class ReceiveCoordinator : IReceivePrompt, IReceiveSink
 
         _ui.TryEnqueue(() =>
         {
+            // "Receive without asking" starts at the global policy (as in App.StartPairing), so no
+            // per-device override is made unless the user changes it.
             var window = PairingWindow.ForIncoming(request.Sender.Name, request.Sender.Platform,
-                request.Code, _knownPolicy() == KnownPolicy.Ask, request.AlreadyKnown);
+                request.Code, _knownPolicy() == KnownPolicy.Auto, request.AlreadyKnown);
             window.Decided += d => pending.Tcs.TrySetResult(d);
             pending.Window = window;
             window.Present();
@@ -137,7 +139,8 @@ public sealed class ReceiveCoordinator : IReceivePrompt, IReceiveSink
     {
         if (!_pairs.TryGetValue(id, out var pending)) return;
         // Without a window, the known-device policy decides.
-        var never = pending.Window?.ReceiveWithoutAsking ?? _knownPolicy() == KnownPolicy.Ask;
+        // Receiving without asking then follows the global policy, as the checkbox does by default.
+        var never = pending.Window?.ReceiveWithoutAsking ?? _knownPolicy() == KnownPolicy.Auto;
         pending.Tcs.TrySetResult(new PairDecision(accepted, never));
     }
 
@@ -190,7 +193,7 @@ public sealed class ReceiveCoordinator : IReceivePrompt, IReceiveSink
                         transfer.Items.Any(i => i.Path != null);
             var entry = new RecentItem
             {
-                Kind = RecentKind.Files,
+                Kind = RecentKind.File,
                 TransferId = transfer.TransferId,
                 Title = multi ? Format.Items(transfer.Items, transfer.Dirs)
                             : transfer.FileCount == 1 ? transfer.Items.First(i => i.Kind == "file").Name ?? "File"
@@ -242,7 +245,7 @@ public sealed class ReceiveCoordinator : IReceivePrompt, IReceiveSink
             // The paths are the delivered folders plus the loose files only, so files inside
             // folders are not listed twice. The copy is started and not awaited.
             var paths = transfer.FolderPaths.Concat(files.Where(f => f.FolderPath is null).Select(f => f.SavedPath)).ToList();
-            if (paths.Count > 0 && _copyReceivedFiles()) Shell.CopyFilesAsync(paths);
+            if (paths.Count > 0 && _copyReceivedFiles()) _ = Shell.CopyFilesAsync(paths);
             _notes.ShowFiles(transfer.Sender.Name, paths);
         });
     }

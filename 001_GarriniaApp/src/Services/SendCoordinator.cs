@@ -18,14 +18,15 @@ namespace Garrinia.App.Services;
 public sealed class SendCoordinator
 {
     private readonly GarriniaNode _node;
-    private readonly AppState _state;
+    /// <summary>Null in send mode, which keeps no recent list.</summary>
+    private readonly AppState? _state;
     /// <summary>
     /// Maps a device id to the token source of its running send. The entry is removed when the send
     /// ends.
     /// </summary>
     private readonly Dictionary<string, CancellationTokenSource> _running = new();
 
-    public SendCoordinator(GarriniaNode node, AppState state)
+    public SendCoordinator(GarriniaNode node, AppState? state)
     {
         _node = node;
         _state = state;

@@ -5,7 +5,7 @@
  * being stored.
  */
 using Garrinia.App.Services;
-using Garrinia.Core;
+using Garrinia.Core.Client;
 
 namespace Garrinia.App.ViewModels;
 
