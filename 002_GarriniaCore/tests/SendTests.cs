@@ -68,7 +68,7 @@ public class SendTests
         var item = OutgoingItem.FromStream("big.bin", size, () => new MemoryStream(new byte[size]));
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => a.Node.SendAsync(b.Node.DeviceId, [item],
-            new SyncProgress(_ => cts.Cancel()), cts.Token));
+            new SyncProgress(p => { if (p.BytesSent > size / 2) cts.Cancel(); }), cts.Token));
 
         var (_, reason) = await b.Sink.Cancelled.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("cancelled by sender", reason);
