@@ -7,6 +7,8 @@ namespace Garrinia.Core.Tests;
 
 public class DiscoveryTests
 {
+    private static readonly TimeSpan SeenWithin = TimeSpan.FromSeconds(15);
+
     [Fact]
     public async Task TwoNodesFindRenameSendToAndLoseEachOther()
     {
@@ -20,28 +22,19 @@ public class DiscoveryTests
         await using var b = await TestNode.StartAsync("Bob", discovery: id => new MdnsDiscovery(id));
         PeerView? Seen(TestNode by, TestNode of) => by.Node.Peers.FirstOrDefault(p => p.Id == of.Node.DeviceId);
 
-        await Until(() => Seen(a, b)?.Name == "Bob" && Seen(b, a)?.Name == "Alice");
+        await TestNode.Until(() => Seen(a, b)?.Name == "Bob" && Seen(b, a)?.Name == "Alice", SeenWithin);
         Assert.True(changed > 0);
         Assert.Equal("windows", Seen(a, b)!.Platform);
         Assert.Contains(new IPEndPoint(IPAddress.Loopback, b.Node.Port), Seen(a, b)!.Nearby!.Endpoints);
 
         // Not ASCII, so the advertised TXT must be written as UTF-8.
         b.Node.SetName("Zoë.pc");
-        await Until(() => Seen(a, b)?.Name == "Zoë.pc");
+        await TestNode.Until(() => Seen(a, b)?.Name == "Zoë.pc", SeenWithin);
 
         await a.Node.SendAsync(b.Node.DeviceId, [OutgoingItem.Text("hi")]);
         Assert.Equal(["hi"], b.Sink.Texts);
 
         b.Node.SetReceiving(false);
-        await Until(() => a.Node.Discovery.Devices.All(d => d.Id != b.Node.DeviceId));
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; !done(); i++)
-        {
-            Assert.True(i < 150, "not seen within 15 s");
-            await Task.Delay(100);
-        }
+        await TestNode.Until(() => a.Node.Discovery.Devices.All(d => d.Id != b.Node.DeviceId), SeenWithin);
     }
 }

@@ -103,10 +103,7 @@ public class PairingTests
     {
         await using var a = await TestNode.StartAsync("A");
         await using var b = await TestNode.StartAsync("B");
-        using var http = new HttpClient(new SocketsHttpHandler
-        {
-            SslOptions = { RemoteCertificateValidationCallback = delegate { return true; } }
-        }) { BaseAddress = new Uri($"https://127.0.0.1:{b.Node.Port}/") };
+        using var http = b.Http();
         async Task<(HttpStatusCode, string)> Post(string path, object body)
         {
             using var r = await http.PostAsync(path, new ByteArrayContent(GarriniaJson.SerializeToUtf8(body)));

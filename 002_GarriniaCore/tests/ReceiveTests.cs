@@ -65,7 +65,7 @@ public class ReceiveTests
         var asked = Assert.Single(n.Prompt.Transfers);
         Assert.Equal((policy is not null, policy is null ? "Sender Phone" : "Phone"), (asked.IsKnown, asked.Sender.Name));
         if (status == 403) { Assert.Equal("declined", body); Assert.Empty(n.Sink.Texts); return; }
-        await Until(() => !n.Sink.Texts.IsEmpty);
+        await TestNode.Until(() => !n.Sink.Texts.IsEmpty, Wait);
         if (decision == TransferDecision.AcceptAndAddDevice) Assert.Equal(id, (await n.Sink.AddDevice.Task.WaitAsync(Wait)).Id);
         else Assert.False(n.Sink.AddDevice.Task.IsCompleted);
     }
@@ -114,7 +114,7 @@ public class ReceiveTests
         Directory.CreateDirectory(n.SaveDir); // the upload creates it; made here so the poll below can look
         using var stop = new CancellationTokenSource();
         var put = http.PutAsync($"/v1/transfers/{tid}/files/{a.Id}", new Stalling(1000), stop.Token);
-        await Until(() => Directory.GetFiles(n.SaveDir, "*.partial").Length == 1);
+        await TestNode.Until(() => Directory.GetFiles(n.SaveDir, "*.partial").Length == 1, Wait);
 
         if (reason == "expired")
         {
@@ -126,7 +126,7 @@ public class ReceiveTests
 
         var cancelled = await n.Sink.Cancelled.Task.WaitAsync(Wait);
         Assert.Equal((tid, reason), (cancelled.Transfer.TransferId, cancelled.Reason));
-        await Until(() => Directory.GetFiles(n.SaveDir, "*.partial").Length == 0);
+        await TestNode.Until(() => Directory.GetFiles(n.SaveDir, "*.partial").Length == 0, Wait);
         Assert.Equal((404, "not_found"), await Put(http, tid, b.Id, "x"));
         stop.Cancel();
         await Record.ExceptionAsync(() => put); // however the stalled PUT ends, nothing is saved
@@ -145,8 +145,7 @@ public class ReceiveTests
 
     static HttpClient Http(TestNode n, string id, string token)
     {
-        var handler = new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = delegate { return true; } } };
-        var http = new HttpClient(handler) { BaseAddress = new Uri($"https://127.0.0.1:{n.Node.Port}") };
+        var http = n.Http();
         http.DefaultRequestHeaders.Add("X-Garrinia-Id", id);
         http.DefaultRequestHeaders.Add("X-Garrinia-Name", Uri.EscapeDataString("Sender Phone"));
         http.DefaultRequestHeaders.Add("X-Garrinia-Platform", "android");
@@ -169,15 +168,6 @@ public class ReceiveTests
         using var r = await http.PutAsync($"/v1/transfers/{tid}/files/{itemId}", new StringContent(text));
         var body = await r.Content.ReadAsByteArrayAsync();
         return ((int)r.StatusCode, body.Length == 0 ? "" : GarriniaJson.Deserialize<ErrorResponse>(body)!.Error);
-    }
-
-    static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; !condition(); i++)
-        {
-            Assert.True(i < 500, "timed out");
-            await Task.Delay(20);
-        }
     }
 
     /// <summary>Sends a tenth of its declared length, then stalls until the request is cancelled.</summary>

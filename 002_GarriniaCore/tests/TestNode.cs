@@ -41,6 +41,23 @@ public sealed class TestNode : IAsyncDisposable
         return node;
     }
 
+    /// <summary>A plain HTTPS client to this node's server, trusting its self-signed certificate.</summary>
+    public HttpClient Http() => new(new SocketsHttpHandler
+    {
+        SslOptions = { RemoteCertificateValidationCallback = delegate { return true; } }
+    }) { BaseAddress = new Uri($"https://127.0.0.1:{Node.Port}/") };
+
+    /// <summary>Polls until <paramref name="done"/> holds, failing after <paramref name="within"/>.</summary>
+    public static async Task Until(Func<bool> done, TimeSpan within)
+    {
+        var deadline = DateTime.UtcNow + within;
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"not done within {within.TotalSeconds} s");
+            await Task.Delay(20);
+        }
+    }
+
     /// <summary>Lets this node reach <paramref name="other"/> at its loopback port.</summary>
     public void See(TestNode other) => Node.RememberEndpoint(other.Node.DeviceId, other.Endpoint);
 
