@@ -55,7 +55,7 @@ public static class WindowHelper
 
     public static void Resize(Window window, int width, int height)
     {
-        var scale = GetDpiForWindow(Win32Interop.GetWindowFromWindowId(window.AppWindow.Id)) / 96.0;
+        var scale = Scale(window);
         window.AppWindow.Resize(new SizeInt32((int)(width * scale), (int)(height * scale)));
     }
 
@@ -74,7 +74,7 @@ public static class WindowHelper
     {
         var area = WorkArea(window, DisplayAreaFallback.Primary);
         var size = window.AppWindow.Size;
-        var gap = (int)(12 * GetDpiForWindow(Win32Interop.GetWindowFromWindowId(window.AppWindow.Id)) / 96.0);
+        var gap = (int)(12 * Scale(window));
         window.AppWindow.Move(new PointInt32(area.X + area.Width - size.Width - gap, area.Y + area.Height - size.Height - gap));
     }
 
@@ -83,6 +83,10 @@ public static class WindowHelper
         window.AppWindow.Show();
         window.Activate();
     }
+
+    /// <summary>Physical pixels per effective pixel at the window's DPI.</summary>
+    private static double Scale(Window window) =>
+        GetDpiForWindow(Win32Interop.GetWindowFromWindowId(window.AppWindow.Id)) / 96.0;
 
     private static RectInt32 WorkArea(Window window, DisplayAreaFallback fallback) =>
         DisplayArea.GetFromWindowId(window.AppWindow.Id, fallback).WorkArea;
