@@ -111,6 +111,7 @@ public sealed class GarriniaNode : IAsyncDisposable
             catch
             {
                 await _server.DisposeAsync();
+                _server = null;
                 throw;
             }
         }

@@ -45,6 +45,21 @@ public sealed class CoreRulesTests : IDisposable
     }
 
     [Fact]
+    public async Task FailedServerStartLeavesTheNodeNotServing()
+    {
+        await using var node = new GarriniaNode(new GarriniaNodeOptions
+        {
+            DataDirectory = _dir,
+            Prompt = new ScriptedPrompt(),
+            ServerOptions = new Server.GarriniaServerOptions { ListenAddress = System.Net.IPAddress.Loopback },
+            DiscoveryFactory = _ => new NoDiscovery(),
+        });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => node.StartAsync(ct: new CancellationToken(true)));
+        Assert.False(node.IsServing);
+        Assert.Equal(0, node.Port);
+    }
+
+    [Fact]
     public void SenderCertificateMustBelongToTheId()
     {
         using var mine = new IdentityStore(Path.Combine(_dir, "a"), PlainSecretProtector.Instance).LoadOrCreate();
