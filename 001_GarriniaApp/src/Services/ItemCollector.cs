@@ -1,5 +1,5 @@
 /*
- * Turns what the user chose (paths from Send To or the command line, or a share's or drop's data)
+ * Turns what the user chose (paths from Send To, the command line or the picker, or a share's data)
  * into items to send. A folder is sent whole: each file inside carries its path from the folder's
  * parent ("Photos/2020/a.jpg", the chosen folder's own name first), and each folder holding nothing
  * becomes a "dir" item so the receiver recreates it.

@@ -14,17 +14,25 @@ public sealed class Notifications : IDisposable
     /// <summary>Per process: Program registers early for a toast launch, App.Notes again later.</summary>
     private static bool _registered;
 
+    /// <summary>Per process, like the manager's one handler that raises it.</summary>
+    private static event Action<IDictionary<string, string>>? _invoked;
+
     /// <summary>A clicked toast's or button's arguments, raised off the UI thread.</summary>
-    public event Action<IDictionary<string, string>>? Invoked;
+    public event Action<IDictionary<string, string>>? Invoked
+    {
+        add => _invoked += value;
+        remove => _invoked -= value;
+    }
 
     /// <summary>
     /// Makes this process the one clicks reach. The handler must be attached before Register, as
-    /// the manager requires, and Register may run only once.
+    /// the manager requires, and both may run only once.
     /// </summary>
     public void Register()
     {
-        AppNotificationManager.Default.NotificationInvoked += (_, e) => Invoked?.Invoke(e.Arguments);
-        if (!_registered) AppNotificationManager.Default.Register();
+        if (_registered) return;
+        AppNotificationManager.Default.NotificationInvoked += (_, e) => _invoked?.Invoke(e.Arguments);
+        AppNotificationManager.Default.Register();
         _registered = true;
     }
 
