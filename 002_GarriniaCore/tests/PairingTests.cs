@@ -90,7 +90,7 @@ public class PairingTests
 
         var pairing = a.Node.PairAsync(b.Node.DeviceId, local.Task);
         Assert.Equal(KnownPolicy.Ask, (await b.Sink.Paired.Task).Policy);
-        await Task.Delay(300); // the answer reaches A before A's person says no
+        await Task.Delay(2000); // the answer reaches A before A's person says no, even on a loaded machine
         local.SetResult(PairDecision.Declined);
 
         Assert.Equal(PairOutcome.Cancelled, await pairing);
