@@ -20,7 +20,7 @@ await using var node = new GarriniaNode(new GarriniaNodeOptions
 {
     DataDirectory = Path.GetFullPath(dataDir),
     // Named after its data directory, so two copies on one machine advertise two mDNS instances.
-    DefaultName = Path.GetFileName(Path.GetFullPath(dataDir).TrimEnd(Path.DirectorySeparatorChar)),
+    DefaultName = new DirectoryInfo(dataDir).Name,
     Prompt = host,
     Sink = host,
     ServerOptions = new GarriniaServerOptions { Port = port },

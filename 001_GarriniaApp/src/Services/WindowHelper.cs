@@ -40,12 +40,12 @@ public static class WindowHelper
     /// buttons keep a transparent background and follow root's theme, so they stay readable in
     /// light and dark mode.
     /// </summary>
-    public static void UseCustomTitleBar(Window window, FrameworkElement titleBar, FrameworkElement root)
+    public static void UseCustomTitleBar(Window window, Grid titleBar, FrameworkElement root)
     {
         window.ExtendsContentIntoTitleBar = true;
         window.SetTitleBar(titleBar);
         // The bar's whole rectangle is drag area and its right end lies under the caption buttons.
-        var padding = (titleBar as Grid)?.Padding ?? default;
+        var padding = titleBar.Padding;
         titleBar.SizeChanged += (_, _) => FitTitleBar(window, titleBar, padding);
         var bar = window.AppWindow.TitleBar;
         bar.ButtonBackgroundColor = Colors.Transparent;
@@ -59,15 +59,12 @@ public static class WindowHelper
     /// The bar's content stops short of the caption buttons, and the rectangles of the buttons in
     /// it, in physical pixels, take clicks again.
     /// </summary>
-    private static void FitTitleBar(Window window, FrameworkElement titleBar, Thickness padding)
+    private static void FitTitleBar(Window window, Grid titleBar, Thickness padding)
     {
         var scale = Scale(window);
-        if (titleBar is Grid grid)
-        {
-            grid.Padding = padding with { Right = padding.Right + window.AppWindow.TitleBar.RightInset / scale };
-            grid.UpdateLayout();
-        }
-        var rects = ((titleBar as Panel)?.Children.OfType<ButtonBase>() ?? [])
+        titleBar.Padding = padding with { Right = padding.Right + window.AppWindow.TitleBar.RightInset / scale };
+        titleBar.UpdateLayout();
+        var rects = titleBar.Children.OfType<ButtonBase>()
             .Select(b => b.TransformToVisual(null).TransformBounds(new Windows.Foundation.Rect(0, 0, b.ActualWidth, b.ActualHeight)))
             .Select(r => new RectInt32((int)(r.X * scale), (int)(r.Y * scale), (int)(r.Width * scale), (int)(r.Height * scale)))
             .ToArray();
