@@ -36,9 +36,12 @@ public sealed partial class SendWindow : Window
         NetworkText.Text = network is null ? "Devices on this network" : "On " + network;
 
         // PeersChanged may be raised off the UI thread, so Refresh is queued onto this window's
-        // dispatcher before it touches the bound collections.
-        App.Current.Node.PeersChanged += (_, _) =>
+        // dispatcher before it touches the bound collections. The node outlives the window, so the
+        // handler goes when the window closes.
+        EventHandler peersChanged = (_, _) =>
             DispatcherQueue.TryEnqueue(Refresh);
+        App.Current.Node.PeersChanged += peersChanged;
+        Closed += (_, _) => App.Current.Node.PeersChanged -= peersChanged;
         // Peers found before this window opened are shown at once instead of waiting for the next
         // change.
         Refresh();
