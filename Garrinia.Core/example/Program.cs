@@ -1,5 +1,5 @@
 // The host's part of using a Garrinia node: what the app does, on the console.
-// Usage: dotnet run --project 002_GarriniaCore/example -- [--data DIR] [--port N] [pair ID | send ID FILE...]
+// Usage: dotnet run --project Garrinia.Core/example -- [--data DIR] [--port N] [pair ID | send ID FILE...]
 using Garrinia.Core;
 using Garrinia.Core.Client;
 using Garrinia.Core.Server;
