@@ -27,12 +27,12 @@ public sealed partial class GarriniaServer : IAsyncDisposable
 
     private async Task HandleOffer(HttpContext ctx)
     {
-        var body = await ReadBodyAsync(ctx, 1048576);
-        if (body is null) { await WriteError(ctx, 413, "too_large"); return; }
+        var body = await ReadBodyAsync(ctx, 1024 * 1024);
+        if (body is null) { await WriteError(ctx, StatusCodes.Status413PayloadTooLarge, "too_large"); return; }
 
         TransferOffer? offer = null;
         try { offer = GarriniaJson.Deserialize<TransferOffer>(body); } catch (System.Text.Json.JsonException) { }
-        if (offer is null || !IsValidOffer(offer)) { await WriteError(ctx, 400, "bad_request"); return; }
+        if (offer is null || !IsValidOffer(offer)) { await WriteError(ctx, StatusCodes.Status400BadRequest, "bad_request"); return; }
 
         var settings = _settings.Current;
         var dirs = offer.Dirs ?? [];
@@ -41,23 +41,23 @@ public sealed partial class GarriniaServer : IAsyncDisposable
         // display fallback.
         var claimed = ClaimedSender(ctx);
         var known = _known.Get(claimed.Id);
-        if (known?.Blocked == true) { await WriteError(ctx, 403, "declined"); return; }
+        if (known?.Blocked == true) { await WriteError(ctx, StatusCodes.Status403Forbidden, "declined"); return; }
         // Checked after the block, as pairing does, so a blocked device gets "declined" either way.
-        if (!settings.Receiving) { await WriteError(ctx, 403, "not_receiving"); return; }
+        if (!settings.Receiving) { await WriteError(ctx, StatusCodes.Status403Forbidden, "not_receiving"); return; }
 
         // When the bearer token matches, the stored name and platform replace the claimed ones.
         // Only a known device skips the prompt, and only when its policy says so.
-        var known2 = Authenticate(ctx);
-        var sender = known2 is not null
-            ? (claimed with { Name = known2.DisplayName, Platform = known2.Platform })
+        var authenticated = Authenticate(ctx);
+        var sender = authenticated is not null
+            ? (claimed with { Name = authenticated.DisplayName, Platform = authenticated.Platform })
             : claimed;
 
         bool ask;
-        if (known2 is not null)
-            ask = (known2.Policy ?? settings.KnownPolicy) == KnownPolicy.Ask;
+        if (authenticated is not null)
+            ask = (authenticated.Policy ?? settings.KnownPolicy) == KnownPolicy.Ask;
         else if (settings.UnknownPolicy == UnknownPolicy.OnlyMine)
         {
-            await WriteError(ctx, 403, "declined");
+            await WriteError(ctx, StatusCodes.Status403Forbidden, "declined");
             return;
         }
         else
@@ -65,7 +65,7 @@ public sealed partial class GarriniaServer : IAsyncDisposable
 
         // Refused before anyone is asked: accepting would only fail later. A sender the policy
         // declines is told "declined", not how full the disk is.
-        if (!HasRoomFor(offer.Items!)) { await WriteError(ctx, 507, "no_space"); return; }
+        if (!HasRoomFor(offer.Items!)) { await WriteError(ctx, StatusCodes.Status507InsufficientStorage, "no_space"); return; }
 
         var decision = TransferDecision.Accept;
         if (ask)
@@ -76,27 +76,26 @@ public sealed partial class GarriniaServer : IAsyncDisposable
             cts.CancelAfter(_options.DecisionTimeout);
             try
             {
-                var request = new TransferPromptRequest(Guid.NewGuid().ToString(), sender, known2 is not null, offer.Items!, dirs);
+                var request = new TransferPromptRequest(Guid.NewGuid().ToString(), sender, authenticated is not null, offer.Items!, dirs);
                 decision = await _prompt.ConfirmTransferAsync(request, cts.Token);
             }
             catch (OperationCanceledException)
             {
                 // A timeout gets a 408 reply. After a disconnect, nobody is left to answer.
                 if (!ctx.RequestAborted.IsCancellationRequested)
-                    await WriteError(ctx, 408, "timeout");
+                    await WriteError(ctx, StatusCodes.Status408RequestTimeout, "timeout");
                 return;
             }
             // If the sender hung up while the user decided, the decision is discarded and no
             // transfer is created.
             if (ctx.RequestAborted.IsCancellationRequested) return;
-            if (decision == TransferDecision.AcceptAndAddDevice && known2 is not null)
+            if (decision == TransferDecision.AcceptAndAddDevice && authenticated is not null)
                 decision = TransferDecision.Accept; // already paired
         }
 
-        if (decision == TransferDecision.Decline) { await WriteError(ctx, 403, "declined"); return; }
+        if (decision == TransferDecision.Decline) { await WriteError(ctx, StatusCodes.Status403Forbidden, "declined"); return; }
 
-        var transferId = Guid.NewGuid().ToString();
-        var handle = new InboundTransfer(transferId, sender, offer.Items!, dirs);
+        var handle = new InboundTransfer(Guid.NewGuid().ToString(), sender, offer.Items!, dirs);
         // Top folders are chosen and declared folders created now, so empty folders arrive too.
         PrepareFolders(handle, _settings.EffectiveSaveDirectory, dirs);
         var hasWork = handle.Files.Count > 0;
@@ -106,7 +105,7 @@ public sealed partial class GarriniaServer : IAsyncDisposable
 
         // The reply goes out before sink callbacks, so a slow sink never delays the sender's
         // accept.
-        await WriteJson(ctx, 200, new TransferAccepted { TransferId = handle.Info.TransferId });
+        await WriteJson(ctx, StatusCodes.Status200OK, new TransferAccepted { TransferId = handle.Info.TransferId });
 
         foreach (var item in offer.Items!)
         {
