@@ -158,8 +158,8 @@ public sealed class GarriniaNode : IAsyncDisposable
                 if (k.Blocked) continue;
                 nearby.TryGetValue(k.Id, out var n);
                 // A pairing without a stored platform takes the one the nearby device advertises.
-                var plat = !string.IsNullOrEmpty(k.Platform) ? k.Platform : n?.Platform ?? "";
-                list.Add(new PeerView(k.Id, k.DisplayName, plat, IsKnown: true, IsNearby: n != null, k, n));
+                var platform = !string.IsNullOrEmpty(k.Platform) ? k.Platform : n?.Platform ?? "";
+                list.Add(new PeerView(k.Id, k.DisplayName, platform, IsKnown: true, IsNearby: n != null, k, n));
                 nearby.Remove(k.Id);
             }
 

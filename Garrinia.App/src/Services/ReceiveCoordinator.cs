@@ -140,8 +140,8 @@ public sealed class ReceiveCoordinator : IReceivePrompt, IReceiveSink
         if (!_pairs.TryGetValue(id, out var pending)) return;
         // Without a window, the known-device policy decides.
         // Receiving without asking then follows the global policy, as the checkbox does by default.
-        var never = pending.Window?.ReceiveWithoutAsking ?? _knownPolicy() == KnownPolicy.Auto;
-        pending.Tcs.TrySetResult(new PairDecision(accepted, never));
+        var receiveWithoutAsking = pending.Window?.ReceiveWithoutAsking ?? _knownPolicy() == KnownPolicy.Auto;
+        pending.Tcs.TrySetResult(new PairDecision(accepted, receiveWithoutAsking));
     }
 
     public void FocusPair(string id)

@@ -158,7 +158,7 @@ public static class Format
         Core.Client.GarriniaRequestException { IsDeclined: true } => "Declined",
         Core.Client.GarriniaRequestException { IsNotReceiving: true } => "Not receiving",
         Core.Client.GarriniaRequestException { IsTimeout: true } => "No answer",
-        Core.Client.GarriniaRequestException z => $"Failed ({z.ErrorCode})",
+        Core.Client.GarriniaRequestException failed => $"Failed ({failed.ErrorCode})",
         Core.Client.PinMismatchException => "Identity didn't match",
         Core.DeviceUnreachableException => "Not nearby",
         HttpRequestException => "Couldn't connect",

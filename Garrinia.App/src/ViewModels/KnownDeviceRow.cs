@@ -8,7 +8,7 @@ using Garrinia.Core.Storage;
 /// </summary>
 public sealed class KnownDeviceRow
 {
-    public KnownDeviceRow(KnownDevice d, KnownPolicy @global, bool nearby)
+    public KnownDeviceRow(KnownDevice d, KnownPolicy globalPolicy, bool nearby)
     {
         Id = d.Id;
         Name = d.DisplayName;
@@ -18,7 +18,7 @@ public sealed class KnownDeviceRow
 
         // The per-device policy wins over the global one. A row that inherits is marked
         // "(default)".
-        string policy = (d.Policy ?? @global) == KnownPolicy.Auto ? "Saves automatically" : "Asks first";
+        string policy = (d.Policy ?? globalPolicy) == KnownPolicy.Auto ? "Saves automatically" : "Asks first";
         if (d.Policy is null) policy += " (default)";
 
         // A blocked device shows only "Blocked", hiding platform, policy and nearby.

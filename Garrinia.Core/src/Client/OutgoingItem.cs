@@ -3,8 +3,8 @@ using Garrinia.Core.Protocol;
 namespace Garrinia.Core.Client;
 
 /// <summary>
-/// One item to send. The stream is opened per connection (dial and each data connection), so an item that is
-/// sent twice is read twice from the source — sendFile with several destinations is not a one-shot stream.
+/// One item to send. The stream is opened for each upload, so an item that is sent twice (to several
+/// devices) is read twice from the source, not taken as a one-shot stream.
 /// </summary>
 public sealed class OutgoingItem
 {

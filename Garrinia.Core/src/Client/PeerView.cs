@@ -5,7 +5,7 @@ namespace Garrinia.Core.Client;
 
 /// <summary>
 /// One row in the trusted-peers list — a paired device, whether or not it's currently nearby, merged
-/// with its record in the nearby wave so clients don't have to join the two themselves.
+/// with its record in the nearby list so clients don't have to join the two themselves.
 /// </summary>
 public sealed record PeerView(
     string Id,

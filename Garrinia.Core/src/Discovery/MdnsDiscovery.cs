@@ -10,7 +10,7 @@ namespace Garrinia.Core.Discovery;
 /// <summary>
 /// IDiscovery over mDNS-SD with the Garrinia TXT schema.
 /// </summary>
-public sealed partial class MdnsDiscovery : IDiscovery, IDisposable
+public sealed class MdnsDiscovery : IDiscovery
 {
     /// <summary>
     /// The bare service type is what gets advertised; QualifiedService below is the same type under
@@ -231,7 +231,6 @@ public sealed partial class MdnsDiscovery : IDiscovery, IDisposable
     {
         lock (_gate)
         {
-            var next = new List<NearbyDevice>();
             var byId = new Dictionary<string, NearbyDevice>(StringComparer.Ordinal);
 
             foreach (var inst in _instances.Values)
@@ -264,8 +263,7 @@ public sealed partial class MdnsDiscovery : IDiscovery, IDisposable
             }
 
             // Sorted by display name so the list order is stable between rebuilds.
-            var ordered = byId.Values.OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-            next.AddRange(ordered);
+            var next = byId.Values.OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
 
             // Unchanged content still replaces the snapshot (for fresh LastSeen values) but raises
             // no event.
